@@ -32,15 +32,15 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
 
-                var readResult = _tedsAcq.ReadUserData(result.Family, runRefCurve: false, takeTedsData: _takeTedsData,
-                        callback: data => _tedsModule.TedsRun(channel, data));
+                var readResult = _tedsAcq.ReadUserData(result.Family, verifySysCheck: false, takeTeds: _takeTedsData,
+                        runTeds: data => _tedsModule.TedsRun(channel, data));
 
-                return _tedsAcq.VerifySysCheckMicFromUserData(readResult.data);
+                return _tedsAcq.VerifySysCheckMicFromUserData(readResult.SysCheckData);
             }
             catch (Exception)
             { }
@@ -65,7 +65,7 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -87,13 +87,13 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
 
-                return _tedsAcq.SysCheckGetEnvValues(result.Family, takeTedsData: _takeTedsData,
-                        callback: data => _tedsModule.TedsRun(channel, data));
+                return _tedsAcq.SysCheckGetEnvValues(result.Family, takeTeds: _takeTedsData,
+                        runTeds: data => _tedsModule.TedsRun(channel, data));
             }
             finally
             {
@@ -110,13 +110,13 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
 
-                return _tedsAcq.SysCheckReadEnv(result.Family, tedsRun: () => _tedsModule.StartTeds(channel), tedsStop: _tedsModule.StopTeds,
-                        takeTedsData: _takeTedsData, callback: data => _tedsModule.TedsRun(channel, data), sineFreq: sineFreq);
+                return _tedsAcq.SysCheckReadEnv(result.Family, startTeds: () => _tedsModule.StartTeds(channel), stopTeds: _tedsModule.StopTeds,
+                        takeTeds: _takeTedsData, runTeds: data => _tedsModule.TedsRun(channel, data), sineFreq: sineFreq);
             }
             finally
             {
@@ -133,13 +133,13 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
 
                 _tedsAcq.SysCheckEnableLed(result.Family, redTime, greenTime, blueTime,
-                    takeTedsData: _takeTedsData, callback: data => _tedsModule.TedsRun(channel, data));
+                    takeTeds: _takeTedsData, runTeds: data => _tedsModule.TedsRun(channel, data));
             }
             finally
             {
@@ -156,7 +156,7 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -178,7 +178,7 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -201,7 +201,7 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -223,7 +223,7 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -245,7 +245,7 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckCommandError);
                 }
@@ -267,15 +267,15 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     return string.Empty;
                 }
 
-                var readResult = _tedsAcq.ReadUserData(result.Family, runRefCurve: true, takeTedsData: _takeTedsData,
-                    callback: data => _tedsModule.TedsRun(channel, data));
+                var readResult = _tedsAcq.ReadUserData(result.Family, verifySysCheck: true, takeTeds: _takeTedsData,
+                    runTeds: data => _tedsModule.TedsRun(channel, data));
 
-                return readResult.data;
+                return readResult.SysCheckData;
             }
             finally
             {
@@ -299,15 +299,15 @@ namespace SharedMicPowerModule
 
                 var result = _takeTedsData();
 
-                if (result.Status != TedsDataEventStatus.TedsReplyReceived || result.Family == TeDS.TEDS_FAMILY_NONE)
+                if (result.Status != TedsDataEventArgs.RunStatus.Success || result.Family == TeDS.TEDS_FAMILY_NONE)
                 {
                     throw new Exception(TedsUtils.SysCheckMicNotFound);
                 }
 
-                var readResult = _tedsAcq.ReadUserData(result.Family, runRefCurve: true, takeTedsData: _takeTedsData,
-                    callback: data => _tedsModule.TedsRun(channel, data));
+                var readResult = _tedsAcq.ReadUserData(result.Family, verifySysCheck: true, takeTeds: _takeTedsData,
+                    runTeds: data => _tedsModule.TedsRun(channel, data));
 
-                return _tedsAcq.ParseSysCheckValues(readResult.data, refValuesOnly);
+                return _tedsAcq.ParseSysCheckValues(readResult.SysCheckData, refValuesOnly);
             }
             finally
             {

@@ -388,7 +388,7 @@ namespace DalleVex.Om.PpcLib.Modules
                 var detail = Marshal.AllocHGlobal(requiredSize);
                 Marshal.WriteInt32(detail, 4 + Marshal.SystemDefaultCharSize);
                 SetupDiGetDeviceInterfaceDetail(hDevInfo, ref devIfcData, detail, requiredSize, ref requiredSize, IntPtr.Zero);
-                var pDevicePathName = new IntPtr(detail.ToInt32() + 4);
+                var pDevicePathName = new IntPtr(detail.ToInt64() + 4);
                 var vid = string.Format("vid_{0:x4}&pid_{1:x4}", _vid, _pid);
                 var desc = Marshal.PtrToStringAuto(pDevicePathName);
                 if ((desc != null) && (desc.Contains(vid)))

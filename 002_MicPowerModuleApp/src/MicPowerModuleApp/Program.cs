@@ -12,10 +12,8 @@ using MicPowerModuleApp.Properties;
 
 using CommandLine;
 
-using DalleVex.API;
 using DalleVex.TEDS;
 
-using TedsMicUtility;
 using DalleVex.Om.Acquisitions;
 
 #endregion
@@ -126,6 +124,11 @@ namespace MicPowerModuleApp
                         Console.Write(kv.Name);
                         Console.Write(": ");
                         Console.WriteLine(kv.Value);
+                    }
+
+                    if (!string.IsNullOrEmpty(readOptions.FileName))
+                    {
+                        teds.Save(readOptions.FileName, true);
                     }
                 }
 

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
 using MicPowerModule;
-using Microsoft.Win32;
+using System.Windows.Forms;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,13 @@ namespace MicPowerModuleApp
     {
         private readonly ModuleList _moduleList;
         public ObservableCollection<ModulUiModel> ModuleUiList { get; }
+
+        public Modules()
+        {
+            _moduleList = new ModuleList();
+            ModuleUiList = new ObservableCollection<ModulUiModel>(_moduleList.ModuleInfoList.Select(info => new ModulUiModel(info, _moduleList.ReadTeds)));
+        }
+
         private ModulUiModel _selectedModule;
         public ModulUiModel SelectedModule
         {
@@ -225,7 +232,7 @@ namespace MicPowerModuleApp
                 Filter = "CSV file (.csv)|*.csv",
             };
 
-            if (dialog.ShowDialog() == true)
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
                 _saveAction(dialog.FileName);
             }
