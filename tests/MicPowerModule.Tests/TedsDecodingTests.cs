@@ -24,7 +24,10 @@ namespace MicPowerModule.Tests
                 : new TedsDataEventArgs(TedsDataEventArgs.ReplyType.RunReply, new byte[] { 0 }.Concat(image.Skip(cmd[4]).Take(cmd[7])).ToArray()));
 
             var acquisition = new TedsAcquisition();
+            Assert.Equal("Not Measured", acquisition.GetTabularData()[0, 1]);
             Assert.True(acquisition.Acquire(takeTeds, runTeds));
+            var table = acquisition.GetTabularData();
+            Assert.Equal(new[] { "Model", "246" }, new[] { table[1, 0], table[1, 1] });
             var teds = acquisition.BasicData;
 
             Assert.Equal(new[] { "24", "246", "1", "5", "100246", "27" },
