@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -50,6 +51,25 @@ namespace MicPowerModule.Tests
             env = sysCheck.ReadEnvParamsFromData(ch);
             Assert.Equal(new[] { 19.25, 987, 60 }, new[] { env.Temp, env.Pressure, env.Humidity });
             Assert.False(sysCheck.VerifySysCheckMicConnected(_devices.OtherInput));
+        }
+
+        [Fact]
+        public void OnACommaCultureReferenceValuesAreWrittenWithDots()
+        {
+            var ch = _devices.SysCheckInput;
+            _devices.List.InitSysCheckUserData(ch, null, null, null);
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                _devices.List.SysCheck.SetRefValues(ch, 94.5, 1000, 23.5, 1013);
+                Assert.Equal("94.50", _devices.List.SysCheck.GetRefValue(ch, "RL"));
+                Assert.Equal("23.50", _devices.List.SysCheck.GetRefValue(ch, "RT"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -118,6 +138,11 @@ namespace MicPowerModule.Tests
                 var rows = form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>();
                 Assert.Contains(rows, row => row.Text == "Model" && row.SubItems[1].Text == "246");
                 Assert.True(buttons[1].Enabled);
+
+                boxes[0].SelectedIndex = 1;
+                Assert.Single(boxes[1].Items);
+                buttons[0].PerformClick();
+                Assert.Contains(rows, row => row.Text == "Model" && row.SubItems[1].Text == "4188");
             }
         }
 

@@ -117,6 +117,7 @@ namespace DalleVex.Om.PpcLib.Modules
                             _maxDisplay = 0x08;
                             break;
                     }
+                    IsHardwarePresent = true;
                 }
             }
             catch
@@ -132,7 +133,6 @@ namespace DalleVex.Om.PpcLib.Modules
         private void BgwRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             DevInitComplete.Set();
-            IsHardwarePresent = true;
             var bgw = (BackgroundWorker)sender;
             bgw.DoWork -= BgwDoWork;
             bgw.RunWorkerCompleted -= BgwRunWorkerCompleted;

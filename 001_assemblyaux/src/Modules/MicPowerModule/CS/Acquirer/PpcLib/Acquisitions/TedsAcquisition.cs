@@ -955,7 +955,7 @@ namespace DalleVex.Om.Acquisitions
 
         private static double ParseOrNan(string dbl)
         {
-            return !double.TryParse(dbl, out var result)
+            return !double.TryParse(dbl, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result)
                 ? double.NaN
                 : result;
         }
@@ -1069,16 +1069,16 @@ namespace DalleVex.Om.Acquisitions
         {
             var refCmd = new List<(string refType, string refValue)>
             {
-                (RL, refLevel.ToString("F2"))
+                (RL, refLevel.ToString("F2", CultureInfo.InvariantCulture))
             };
             if (refFreq > 0)
             {
-                refCmd.Add((RF, refFreq.ToString("F2")));
+                refCmd.Add((RF, refFreq.ToString("F2", CultureInfo.InvariantCulture)));
             }
 
             if (refTemp > 0)
             {
-                refCmd.Add((RT, refTemp.ToString("F2")));
+                refCmd.Add((RT, refTemp.ToString("F2", CultureInfo.InvariantCulture)));
             }
 
             if (refPressure > 0)
