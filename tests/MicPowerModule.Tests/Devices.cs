@@ -26,6 +26,9 @@ namespace MicPowerModule.Tests
 
         public string Folder { get; }
 
+        /// <summary>The locale (LC_ALL) the program runs in; null keeps this process's.</summary>
+        public string Locale { get; set; }
+
         /// <summary>The file of the first (1) or second (2) module of stubs/devices.</summary>
         public string ModuleFile(int module)
         {
@@ -65,6 +68,10 @@ namespace MicPowerModule.Tests
                 RedirectStandardOutput = true
             };
             info.EnvironmentVariables["MICPOWER_DEVICES"] = Folder;
+            if (Locale != null)
+            {
+                info.EnvironmentVariables["LC_ALL"] = Locale;
+            }
             using (var process = Process.Start(info))
             {
                 var output = process.StandardOutput.ReadToEnd();

@@ -61,6 +61,18 @@ namespace MicPowerModule.Tests
         }
 
         [Fact]
+        public void OnACommaCultureReferenceValuesAreWrittenAndEnvironmentValuesReadWithDots()
+        {
+            _devices.Locale = "de_DE.UTF-8";
+            _devices.Run("initsys", "-i", "1");
+            _devices.Run("RL", "-i", "1", "94.5");
+            _devices.Run("RT", "-i", "1", "23.1");
+            Assert.Equal("94.50\n", _devices.Run("RL", "-i", "1"));
+            Assert.Equal("23.1\n", _devices.Run("RT", "-i", "1"));
+            Assert.StartsWith("Temperature: 23,50 degrees Celsius\n", _devices.Run("readenv", "-i", "1"));
+        }
+
+        [Fact]
         public void ReadEnvPrintsWhatTheMicrophoneMeasured()
         {
             _devices.Run("initsys", "-i", "1");

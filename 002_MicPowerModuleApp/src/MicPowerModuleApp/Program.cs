@@ -299,7 +299,7 @@ namespace MicPowerModuleApp
 
                     if (level.Level.HasValue)
                     {
-                        mod.SysCheckSetRefValue(level.InputNumber, "RL", level.Level.Value.ToString("F2"));
+                        mod.SysCheckSetRefValue(level.InputNumber, "RL", level.Level.Value.ToString("F2", CultureInfo.InvariantCulture));
                     }
                     else
                     {
@@ -313,7 +313,7 @@ namespace MicPowerModuleApp
 
                     if (temperature.Temp.HasValue)
                     {
-                        mod.SysCheckSetRefValue(temperature.InputNumber, "RT", temperature.Temp.Value.ToString("F1"));
+                        mod.SysCheckSetRefValue(temperature.InputNumber, "RT", temperature.Temp.Value.ToString("F1", CultureInfo.InvariantCulture));
                     }
                     else
                     {
