@@ -165,13 +165,13 @@ namespace DalleVex.Om.PpcLib.Modules
                     var first = ch[i / 2] / 10;
                     var second = ch[i / 2] % 10;
                     _micPwrSupplyVolks.SendVbCmd((byte)VbCommandId.SetDisplays, new[] { (byte)i, _displayValue[first] });
-                    var x = _micPwrSupplyVolks.ReceiveVbReply("", (byte)VbReplyId.Acknowledge);
-                    IsHardwarePresent = x[0] == 0;
+                    var reply = _micPwrSupplyVolks.ReceiveVbReply("", (byte)VbReplyId.Acknowledge);
+                    IsHardwarePresent = reply[0] == 0;
                     if (IsHardwarePresent)
                     {
-                        _micPwrSupplyVolks.SendVbCmd((byte)VbCommandId.SetDisplays, new[] { (byte)(i + 1), _displayValue[second] }); ;
-                        x = _micPwrSupplyVolks.ReceiveVbReply("", (byte)VbReplyId.Acknowledge);
-                        IsHardwarePresent = x[0] == 0;
+                        _micPwrSupplyVolks.SendVbCmd((byte)VbCommandId.SetDisplays, new[] { (byte)(i + 1), _displayValue[second] });
+                        reply = _micPwrSupplyVolks.ReceiveVbReply("", (byte)VbReplyId.Acknowledge);
+                        IsHardwarePresent = reply[0] == 0;
                     }
                 }
             }

@@ -236,7 +236,7 @@ namespace DalleVex.Om.PpcLib.Modules
         private void MicPowerSupplyEnumerationThread()
         {
             var handles = new WaitHandle[] { _initStarted, _devInsertedHandle, _devRemovedHandle };
-            while ((true))
+            while (true)
             {
                 switch (WaitHandle.WaitAny(handles))
                 {

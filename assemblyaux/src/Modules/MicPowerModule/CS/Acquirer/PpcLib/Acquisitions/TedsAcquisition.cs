@@ -59,7 +59,7 @@ namespace DalleVex.Om.Acquisitions
         {
             BasicData = null;
             var tdd = takeTeds();
-            if (tdd.Status != TedsDataEventArgs.RunStatus.Success || tdd.Family == 0)
+            if (tdd.Status != TedsDataEventArgs.RunStatus.Success || tdd.Family == TeDS.TEDS_FAMILY_NONE)
                 return false;
 
             //setup the family file
@@ -280,7 +280,7 @@ namespace DalleVex.Om.Acquisitions
 
         public bool WriteStdTeds(byte[] tedsData, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
         {
-            byte pageNum = 0;
+            byte blockAddress = 0;
             var pagedTedsData = new List<byte>();
             if (tedsData.Length == 124) // Unpaged TEDS 
             {
@@ -311,11 +311,11 @@ namespace DalleVex.Om.Acquisitions
                 {
                     dataBlock[i] = sysCheckData[i + index];
                 }
-                if (!WriteTedsDataBlock(pageNum, dataBlock, takeTeds, runTeds))
+                if (!WriteTedsDataBlock(blockAddress, dataBlock, takeTeds, runTeds))
                 {
                     return false;
                 }
-                pageNum += 8;
+                blockAddress += 8;
             }
             return true;
         }
@@ -487,7 +487,7 @@ namespace DalleVex.Om.Acquisitions
             }
 
             const int pageSize = 8;
-            byte pageNum1 = 0;
+            byte blockAddress = 0;
             for (var index = 0; index < memBytes.Count; index += pageSize)
             {
                 var dataBlock = new byte[pageSize];
@@ -496,14 +496,14 @@ namespace DalleVex.Om.Acquisitions
                     dataBlock[i] = memBytes[i + index];
                 }
 
-                if (!AreArraysEqual(dataBlock, 0, oldMemBytes, pageNum1, pageSize))
+                if (!AreArraysEqual(dataBlock, 0, oldMemBytes, blockAddress, pageSize))
                 {
-                    if (!WriteTedsDataBlock(pageNum1, dataBlock, takeTeds, runTeds))
+                    if (!WriteTedsDataBlock(blockAddress, dataBlock, takeTeds, runTeds))
                     {
                         return false;
                     }
                 }
-                pageNum1 += pageSize;
+                blockAddress += pageSize;
             }
             return true;
         }
@@ -726,11 +726,11 @@ namespace DalleVex.Om.Acquisitions
             }
 
             var parts = commands.Split(' ');
-            for (var i1 = 0; i1 < parts.Length; ++i1)
+            for (var i = 0; i < parts.Length; ++i)
             {
-                if (parts[i1].Equals(PidResponse, StringComparison.InvariantCultureIgnoreCase) && i1 + 1 < parts.Length)
+                if (parts[i].Equals(PidResponse, StringComparison.InvariantCultureIgnoreCase) && i + 1 < parts.Length)
                 {
-                    if (!int.TryParse(FindNextStringPart(parts, ref i1), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var flags))
+                    if (!int.TryParse(FindNextStringPart(parts, ref i), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var flags))
                     {
                         return false;
                     }
@@ -1109,8 +1109,8 @@ namespace DalleVex.Om.Acquisitions
 
         public void SysCheckEnableGen(int familyCode, bool enabled, int freq, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
         {
-            var lvl = enabled ? $" f {freq}" : string.Empty;
-            RunSysCheckCommand(familyCode, lvl, true, takeTeds, runTeds);
+            var refCmd = enabled ? $" f {freq}" : string.Empty;
+            RunSysCheckCommand(familyCode, refCmd, true, takeTeds, runTeds);
         }
 
         private byte[] SendReadBytesCommand(byte numBytes, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
