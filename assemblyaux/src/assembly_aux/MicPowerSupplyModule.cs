@@ -100,7 +100,7 @@ namespace DalleVex.Om.PpcLib.Modules
                 if (_micPwrSupplyVolks.IsHardwarePresent)
                 {
                     _micPwrSupplyVolks.SendVbCmd((byte)VbCommandId.ReadVariant, new byte[1]);
-                    var reply = _micPwrSupplyVolks.ReceiveVbReply("", (byte)VbCommandId.ReadVariant);
+                    var reply = _micPwrSupplyVolks.ReceiveVbReply("", (byte)VbReplyId.ReadVariant_Reply);
                     Variant = (PowerSupplyVariant)reply[0];
                     switch (Variant)
                     {
@@ -407,7 +407,6 @@ namespace DalleVex.Om.PpcLib.Modules
             {
                 _moduleAdjustment.Clear();
             }
-            return;
         }
 
         private byte[] ToByteArray(String str)

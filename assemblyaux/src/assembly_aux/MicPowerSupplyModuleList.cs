@@ -250,16 +250,16 @@ namespace DalleVex.Om.PpcLib.Modules
                             _micPowerSupplyModules.Add(module);
                         }
                         _micPowerSupplyModules.Sort((x, y) => x.SerialNumber.CompareTo(y.SerialNumber));
-                        foreach (var mods in _micPowerSupplyModules)
+                        foreach (var module in _micPowerSupplyModules)
                         {
-                            var n = mods.GetChCount(mods.Variant); //get ch count
+                            var n = module.GetChCount(module.Variant); //get ch count
                             var chIdList = new byte[n];
                             for (byte j = 0; j < n; j++)
                             {
                                 chIdList[j] = _chNum++;
                             }
-                            mods.SetChList(chIdList);
-                            mods.SetDisplay(chIdList);
+                            module.SetChList(chIdList);
+                            module.SetDisplay(chIdList);
                         }
                         foreach (var module in _micPowerSupplyModules)
                         {

@@ -56,7 +56,7 @@ namespace DalleVex.Om.PpcLib
             return RunTeds(channel, family =>
             {
                 var read = _tedsAcq.ReadUserData(family, false, TakeTedsData, TedsRun(channel));
-                return _tedsAcq.WriteUserData(family, read.SysCheckSelectorWordIndex, read.SysCheckSelectorBitIndex, userData, TakeTedsData, TedsRun(channel));
+                return _tedsAcq.WriteUserData(family, read.SysCheckSelectorByteIndex, read.SysCheckSelectorBitIndex, userData, TakeTedsData, TedsRun(channel));
             });
         }
 
@@ -65,7 +65,7 @@ namespace DalleVex.Om.PpcLib
             return RunTeds(channel, family =>
             {
                 var read = _tedsAcq.ReadUserData(family, false, TakeTedsData, TedsRun(channel));
-                return _tedsAcq.InitSysCheckUserData(family, read.SysCheckSelectorWordIndex, read.SysCheckSelectorBitIndex, TakeTedsData, TedsRun(channel), pid, tc1, tc2);
+                return _tedsAcq.InitSysCheckUserData(family, read.SysCheckSelectorByteIndex, read.SysCheckSelectorBitIndex, TakeTedsData, TedsRun(channel), pid, tc1, tc2);
             });
         }
 

@@ -122,7 +122,7 @@ namespace DalleVex.Om.Acquisitions
             return null;
         }
 
-        public (string SysCheckData, int SysCheckSelectorWordIndex, int SysCheckSelectorBitIndex, string SysCheckUserData) ReadUserData(int familyCode, bool verifySysCheck, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
+        public (string SysCheckData, int SysCheckSelectorByteIndex, int SysCheckSelectorBitIndex, string SysCheckUserData) ReadUserData(int familyCode, bool verifySysCheck, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
         {
             var (dataBytes, basicData, tedsData, code, success) = ReadFamilyCodeAndTemplateData(familyCode, takeTeds, runTeds);
             if (!success)
@@ -450,18 +450,18 @@ namespace DalleVex.Om.Acquisitions
                 memBytes.AddRange(ReadMemoryPage2431((byte)i, (byte)family.PageSize, takeTeds, runTeds, true));
 
             var oldMemBytes = memBytes.ToArray();
-            var numBits = new BitStreamPacker();
-            numBits.AddBits(memBytes[selectorByteIndex], (byte)(selectorBitIndex % 8));
+            var packer = new BitStreamPacker();
+            packer.AddBits(memBytes[selectorByteIndex], (byte)(selectorBitIndex % 8));
 
             const byte sevenToSerialize = 7;
             const byte sevenBits = 3;
-            numBits.AddBits(sevenToSerialize, sevenBits);
+            packer.AddBits(sevenToSerialize, sevenBits);
 
             foreach (var ch in userData)
             {
-                numBits.AddBits((byte)ch, sevenToSerialize);
+                packer.AddBits((byte)ch, sevenToSerialize);
             }
-            var newBytes = numBits.ToArray();
+            var newBytes = packer.ToArray();
             var byteIndex = selectorByteIndex;
             foreach (var bt in newBytes)
             {
@@ -515,7 +515,7 @@ namespace DalleVex.Om.Acquisitions
 
         public bool InitSysCheckUserData(int familyCode, int selectorByteIndex, int selectorBitIndex, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds, string pid, string tc1, string tc2)
         {
-            var (SysCheckData, SysCheckSelectorWordIndex, SysCheckSelectorBitIndex, SysCheckUserData) = ReadUserData(familyCode, true, takeTeds, runTeds);
+            var (SysCheckData, SysCheckSelectorByteIndex, SysCheckSelectorBitIndex, SysCheckUserData) = ReadUserData(familyCode, true, takeTeds, runTeds);
             if (!SysCheckUserData.StartsWith("246AE") && !SysCheckUserData.StartsWith("246AO"))
             {
                 throw new Exception(TedsUtils.SysCheckMicNotFound);
@@ -765,7 +765,7 @@ namespace DalleVex.Om.Acquisitions
 
         private void RunSysCheckCommand(int familyCode, string cmd, bool preserveEnvValues, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
         {
-            var (SysCheckData, SysCheckSelectorWordIndex, SysCheckSelectorBitIndex, SysCheckUserData) = ReadUserData(familyCode, false, takeTeds, runTeds);
+            var (SysCheckData, SysCheckSelectorByteIndex, SysCheckSelectorBitIndex, SysCheckUserData) = ReadUserData(familyCode, false, takeTeds, runTeds);
             if (!VerifySysCheckMicFromUserData(SysCheckData))
             {
                 throw new Exception(TedsUtils.SysCheckMicNotFound);
@@ -907,7 +907,7 @@ namespace DalleVex.Om.Acquisitions
                 forWrite.Append(refEnv);
             }
             forWrite.Append($" {cmdEnd}");
-            if (!WriteUserData(familyCode, SysCheckSelectorWordIndex, SysCheckSelectorBitIndex, CombineSysCheckCommandWithActualUserData(SysCheckData, forWrite.ToString()), takeTeds, runTeds))
+            if (!WriteUserData(familyCode, SysCheckSelectorByteIndex, SysCheckSelectorBitIndex, CombineSysCheckCommandWithActualUserData(SysCheckData, forWrite.ToString()), takeTeds, runTeds))
             {
                 throw new Exception(TedsUtils.SysCheckCommandError);
             }
@@ -1091,7 +1091,7 @@ namespace DalleVex.Om.Acquisitions
 
         public string SysCheckGetRefValue(int familyCode, string refType, Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
         {
-            var (SysCheckData, SysCheckSelectorWordIndex, SysCheckSelectorBitIndex, SysCheckUserData) = ReadUserData(familyCode, false, takeTeds, runTeds);
+            var (SysCheckData, SysCheckSelectorByteIndex, SysCheckSelectorBitIndex, SysCheckUserData) = ReadUserData(familyCode, false, takeTeds, runTeds);
             if (!VerifySysCheckMicFromUserData(SysCheckData))
             {
                 throw new Exception(TedsUtils.SysCheckMicNotFound);
