@@ -1,6 +1,6 @@
 // Stand-in for System.Management.ManagementEventWatcher (WMI): instead of watching the USB devices it looks at the
 // simulated module files in the folder named by MICPOWER_DEVICES every N seconds ("WITHIN N" in the query) and
-// raises a creation or deletion event for each module file that appeared or disappeared.
+// raises a creation or deletion event for each module file that appeared or disappeared, until Stop or Dispose.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,6 +12,7 @@ namespace System.Management
     public class ManagementEventWatcher
     {
         private readonly WqlEventQuery _query;
+        private volatile bool _stopped;
 
         public ManagementEventWatcher(WqlEventQuery query)
         {
@@ -32,6 +33,10 @@ namespace System.Management
                 while (true)
                 {
                     Thread.Sleep(seconds * 1000);
+                    if (_stopped)
+                    {
+                        return;
+                    }
                     HashSet<string> now;
                     try
                     {
@@ -50,6 +55,16 @@ namespace System.Management
                 }
             }) { Name = "ManagementEventWatcher", IsBackground = true };
             thread.Start();
+        }
+
+        public void Stop()
+        {
+            _stopped = true;
+        }
+
+        public void Dispose()
+        {
+            Stop();
         }
 
         private void Raise(string fileName)

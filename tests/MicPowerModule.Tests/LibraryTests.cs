@@ -51,6 +51,11 @@ namespace MicPowerModule.Tests
             env = sysCheck.ReadEnvParamsFromData(ch);
             Assert.Equal(new[] { 19.25, 987, 60 }, new[] { env.Temp, env.Pressure, env.Humidity });
             Assert.False(sysCheck.VerifySysCheckMicConnected(_devices.OtherInput));
+
+            _devices.List.WriteUserData(ch, "246AE {: Pid 00003F Tc 18.1e-3 Tc2 -105.0e-6 } Env  19.25");
+            Assert.Equal("19.25", sysCheck.ReadSysCheckValues(ch, false).Single(v => v.Field == SysCheckField.ActualLevel).Value.Trim());
+            env = sysCheck.ReadEnvParamsFromData(ch);
+            Assert.Equal(new[] { 19.25, double.NaN, double.NaN }, new[] { env.Temp, env.Pressure, env.Humidity });
         }
 
         [Fact]

@@ -45,6 +45,15 @@ namespace MicPowerModule.Tests
 
             var userData = new TedsAcquisition().ReadUserData(45, true, takeTeds, runTeds);
             Assert.Equal((UserText, 22, 2, "246AE"), userData);
+
+            // a scan that finds the microphone, then no reply to the memory read; a scan that finds another family
+            var failed = new TedsAcquisition();
+            replies.Enqueue(new TedsDataEventArgs(TedsDataEventArgs.ReplyType.ScanReply, new byte[] { 0, 45 }));
+            Assert.False(failed.Acquire(takeTeds, cmd => { }));
+            Assert.Equal(TedsDataEventArgs.RunStatus.Failed, failed.Status);
+            Assert.Equal("Not Found", failed.GetTabularData()[0, 1]);
+            replies.Enqueue(new TedsDataEventArgs(TedsDataEventArgs.ReplyType.ScanReply, new byte[] { 0, 20 }));
+            Assert.Null(failed.ReadTedsMemory(takeTeds, runTeds));
         }
 
         [Fact]

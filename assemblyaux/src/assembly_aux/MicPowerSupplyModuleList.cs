@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
@@ -17,6 +18,8 @@ namespace DalleVex.Om.PpcLib.Modules
         private readonly EventWaitHandle _initFinished;
         private readonly AutoResetEvent _devInsertedHandle;
         private readonly AutoResetEvent _devRemovedHandle;
+        private readonly ManagementEventWatcher _deviceInsertionWatcher;
+        private readonly ManagementEventWatcher _deviceRemovalWatcher;
 
         public AutoResetEvent FaultStatusEventHandle;
 
@@ -35,8 +38,8 @@ namespace DalleVex.Om.PpcLib.Modules
         }
         private Guid _classGuid = new Guid(0x52F44212, 0xEB1B, 0x4533, 0x91, 0x1C, 0xBB, 0x1B, 0x1F, 0x06, 0xB8, 0x44);
         static byte _chNum = 0x01;
-        private readonly Stack<string> _devRemoved = new Stack<string>();
-        private readonly Stack<string> _devInserted = new Stack<string>();
+        private readonly ConcurrentStack<string> _devRemoved = new ConcurrentStack<string>();
+        private readonly ConcurrentStack<string> _devInserted = new ConcurrentStack<string>();
         private int _currentTedsChannel = -1;
 
         public const short DIGCF_PRESENT = 0x00000002;
@@ -94,12 +97,12 @@ namespace DalleVex.Om.PpcLib.Modules
             FaultStatusEventHandle = new AutoResetEvent(false);
 
             //hookup device change notifications
-            var deviceInsertionWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_PnPEntity'"));
-            deviceInsertionWatcher.EventArrived += DeviceInsertedEvent;
-            deviceInsertionWatcher.Start();
-            var deviceRemovalWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_PnPEntity'"));
-            deviceRemovalWatcher.EventArrived += DeviceRemovedEvent;
-            deviceRemovalWatcher.Start();
+            _deviceInsertionWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_PnPEntity'"));
+            _deviceInsertionWatcher.EventArrived += DeviceInsertedEvent;
+            _deviceInsertionWatcher.Start();
+            _deviceRemovalWatcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceDeletionEvent WITHIN 2 WHERE TargetInstance ISA 'Win32_PnPEntity'"));
+            _deviceRemovalWatcher.EventArrived += DeviceRemovedEvent;
+            _deviceRemovalWatcher.Start();
         }
 
 
@@ -110,7 +113,8 @@ namespace DalleVex.Om.PpcLib.Modules
 
         public void StartTeds(int channel)
         {
-            var module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)channel));
+            MicPowerSupplyModule module;
+            lock (_micPowerSupplyModules) module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)channel));
             if (module != null)
             {
                 if ((_currentTedsChannel == -1) || (_currentTedsChannel == channel))
@@ -123,7 +127,8 @@ namespace DalleVex.Om.PpcLib.Modules
 
         public void StopTeds()
         {
-            var module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)_currentTedsChannel));
+            MicPowerSupplyModule module;
+            lock (_micPowerSupplyModules) module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)_currentTedsChannel));
             if (module != null)
             {
                 _currentTedsChannel = -1;
@@ -133,7 +138,8 @@ namespace DalleVex.Om.PpcLib.Modules
 
         public void TedsScan(int channel)
         {
-            var module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)channel));
+            MicPowerSupplyModule module;
+            lock (_micPowerSupplyModules) module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)channel));
             if (module != null)
             {
                 if ((_currentTedsChannel == -1) || (_currentTedsChannel == channel))
@@ -148,7 +154,8 @@ namespace DalleVex.Om.PpcLib.Modules
         }
         public void TedsRun(int channel, byte[] data)
         {
-            var module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)channel));
+            MicPowerSupplyModule module;
+            lock (_micPowerSupplyModules) module = _micPowerSupplyModules.Find(i => i.ContainsChannel((byte)channel));
             if (module != null)
             {
                 if ((_currentTedsChannel == -1) || (_currentTedsChannel == channel))
@@ -185,9 +192,8 @@ namespace DalleVex.Om.PpcLib.Modules
 
         private bool AddDeviceToList()
         {
-            while (_devInserted.Count > 0)
+            while (_devInserted.TryPop(out var dev))
             {
-                var dev = _devInserted.Pop();
                 var devId = dev.Substring(dev.LastIndexOf('\\')).Replace("\\", "");
                 if (_micPowerSupplyModules.Find(i => i.DevId.Equals(devId, StringComparison.OrdinalIgnoreCase)) == null)
                 {
@@ -201,7 +207,7 @@ namespace DalleVex.Om.PpcLib.Modules
                             var moduleInfo = _moduleInfoList.FirstOrDefault(m => m.SerialNumber.Equals(newModule.SerialNumberString, StringComparison.OrdinalIgnoreCase));
                             if (moduleInfo != null)
                             {
-                                _micPowerSupplyModules.Add(newModule);
+                                lock (_micPowerSupplyModules) _micPowerSupplyModules.Add(newModule);
                                 newModule.SetChList(moduleInfo.ChList);
                                 newModule.SetDisplay(moduleInfo.ChList);
                             }
@@ -219,15 +225,14 @@ namespace DalleVex.Om.PpcLib.Modules
 
         private bool RemoveDeviceFromList()
         {
-            while (_devRemoved.Count > 0)
+            while (_devRemoved.TryPop(out var dev))
             {
-                var dev = _devRemoved.Pop();
                 var devId = dev.Substring(dev.LastIndexOf('\\')).Replace("\\", "");
                 var module = _micPowerSupplyModules.Find(i => i.DevId.Equals(devId, StringComparison.OrdinalIgnoreCase));
                 if (module != null)
                 {
                     module.Shutdown();
-                    _micPowerSupplyModules.Remove(module);
+                    lock (_micPowerSupplyModules) _micPowerSupplyModules.Remove(module);
                 }
             }
             return true;
@@ -247,9 +252,9 @@ namespace DalleVex.Om.PpcLib.Modules
                             var devId = descriptor.Split('#')[2];
                             var module = new MicPowerSupplyModule(devId, _pid, descriptor);
                             module.DevInitComplete.WaitOne();
-                            _micPowerSupplyModules.Add(module);
+                            lock (_micPowerSupplyModules) _micPowerSupplyModules.Add(module);
                         }
-                        _micPowerSupplyModules.Sort((x, y) => x.SerialNumber.CompareTo(y.SerialNumber));
+                        lock (_micPowerSupplyModules) _micPowerSupplyModules.Sort((x, y) => x.SerialNumber.CompareTo(y.SerialNumber));
                         foreach (var module in _micPowerSupplyModules)
                         {
                             var n = module.GetChCount(module.Variant); //get ch count
@@ -281,7 +286,10 @@ namespace DalleVex.Om.PpcLib.Modules
 
         public void Shutdown()
         {
-
+            _deviceInsertionWatcher.Stop();
+            _deviceInsertionWatcher.Dispose();
+            _deviceRemovalWatcher.Stop();
+            _deviceRemovalWatcher.Dispose();
         }
 
         public MicPowerModuleEepromData GetEepromData()
@@ -304,7 +312,14 @@ namespace DalleVex.Om.PpcLib.Modules
             }
             var d = descriptors[0].Split('#');
             var module = new MicPowerSupplyModule(d[2], _pid, descriptors[0]);
-            return new MicPowerModuleEepromData(module.GetEepromData());
+            try
+            {
+                return new MicPowerModuleEepromData(module.GetEepromData());
+            }
+            finally
+            {
+                module.Shutdown();
+            }
         }
 
         public MicPowerModuleEepromData SetEepromData(MicPowerModuleEepromData micPowerEepromData)
@@ -323,12 +338,19 @@ namespace DalleVex.Om.PpcLib.Modules
             }
             var d = descriptors[0].Split('#');
             var module = new MicPowerSupplyModule(d[2], _pid, descriptors[0]);
-            if (!module.SetEepromData(micPowerEepromData))
+            try
             {
-                micPowerEepromData.ErrorString = MicPowerModuleEepromData.Errors.CouldNotSetEepromData;
-                return micPowerEepromData;
+                if (!module.SetEepromData(micPowerEepromData))
+                {
+                    micPowerEepromData.ErrorString = MicPowerModuleEepromData.Errors.CouldNotSetEepromData;
+                    return micPowerEepromData;
+                }
+                return module.GetEepromData();
             }
-            return module.GetEepromData();
+            finally
+            {
+                module.Shutdown();
+            }
         }
 
         public MicPowerModuleEepromData ClearEepromData()
@@ -350,8 +372,15 @@ namespace DalleVex.Om.PpcLib.Modules
             }
             var d = descriptors[0].Split('#');
             var module = new MicPowerSupplyModule(d[2], _pid, descriptors[0]);
-            module.ClearEepromData();
-            return module.GetEepromData();
+            try
+            {
+                module.ClearEepromData();
+                return module.GetEepromData();
+            }
+            finally
+            {
+                module.Shutdown();
+            }
         }
 
         public List<MicPowerSupplyModuleInfo> GetMicPowerSupplyModuleList()
@@ -361,7 +390,9 @@ namespace DalleVex.Om.PpcLib.Modules
 
         public IEnumerable<ModuleDetail> GetMicPowerModuleDetails()
         {
-            foreach (var module in _micPowerSupplyModules)
+            MicPowerSupplyModule[] modules;
+            lock (_micPowerSupplyModules) modules = _micPowerSupplyModules.ToArray();
+            foreach (var module in modules)
             {
                 yield return module.Detail;
             }

@@ -59,13 +59,14 @@ namespace DalleVex.Om.Acquisitions
         {
             BasicData = null;
             var tdd = takeTeds();
+            _tedsData = tdd;
             if (tdd.Status != TedsDataEventArgs.RunStatus.Success || tdd.Family == TeDS.TEDS_FAMILY_NONE)
                 return false;
 
             //setup the family file
             var (binaryData, basicData, tedsData, familyCode, success) = ReadFamilyCodeAndTemplateData(tdd.Family, takeTeds, runTeds);
-            if (!success) { return false; }
             _tedsData = tedsData;
+            if (!success) { return false; }
             BasicData = basicData;
             return true;
         }
@@ -111,7 +112,7 @@ namespace DalleVex.Om.Acquisitions
         public byte[] ReadTedsMemory(Func<TedsDataEventArgs> takeTeds, Action<byte[]> runTeds)
         {
             var tdd = takeTeds();
-            if (tdd.Status == TedsDataEventArgs.RunStatus.Success || tdd.Family == MicFamilyCode)
+            if (tdd.Status == TedsDataEventArgs.RunStatus.Success && tdd.Family == MicFamilyCode)
             {
                 var memBytes = new List<byte>();
                 var family = FamilyCodeFile.LoadFamilyCodeForDevice(tdd.Family);
@@ -222,9 +223,9 @@ namespace DalleVex.Om.Acquisitions
                 {
                     if (refValuesOnly) { continue;}
                       
-                    cmds.Add(new SysCheckValue(SysCheckField.ActualLevel, i < items.Length ? items[++i] : string.Empty, false));
-                    cmds.Add(new SysCheckValue(SysCheckField.Pressure, i < items.Length ? items[++i] : string.Empty, false));
-                    cmds.Add(new SysCheckValue(SysCheckField.Humidity, i < items.Length ? items[++i] : string.Empty, false));
+                    cmds.Add(new SysCheckValue(SysCheckField.ActualLevel, FindNextStringPart(items, ref i), false));
+                    cmds.Add(new SysCheckValue(SysCheckField.Pressure, FindNextStringPart(items, ref i), false));
+                    cmds.Add(new SysCheckValue(SysCheckField.Humidity, FindNextStringPart(items, ref i), false));
                 }
             }
             if (!validRefLevel)
@@ -997,9 +998,9 @@ namespace DalleVex.Om.Acquisitions
                 if (parts[i] == EnvResponse)
                 {
                     return new SysCheckEnvValues(
-                        ParseOrNan(parts[i + 1]),
-                        ParseOrNan(parts[i + 2]),
-                        ParseOrNan(parts[i + 3]),
+                        ParseOrNan(FindNextStringPart(parts, ref i)),
+                        ParseOrNan(FindNextStringPart(parts, ref i)),
+                        ParseOrNan(FindNextStringPart(parts, ref i)),
                         refL,
                         refT,
                         refP,
