@@ -26,6 +26,9 @@ namespace MicPowerModule.Tests
 
         public string Folder { get; }
 
+        /// <summary>The exit code of the last Run.</summary>
+        public int ExitCode { get; private set; }
+
         /// <summary>The locale (LC_ALL) the program runs in; null keeps this process's.</summary>
         public string Locale { get; set; }
 
@@ -76,6 +79,7 @@ namespace MicPowerModule.Tests
             {
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                ExitCode = process.ExitCode;
                 return output.Replace("\r", string.Empty);
             }
         }

@@ -108,12 +108,16 @@ namespace MicPowerModule.Tests
             _devices.Run("dumpteds", "-i", "1", "-f", tds);
             _devices.Run("loadteds", "-i", "5", "-f", tds);
             Assert.Equal(_devices.Run("teds", "-i", "1"), _devices.Run("teds", "-i", "5"));
+
+            Assert.Equal("Error: Please provide the full path to an existing .TDS file.\n", _devices.Run("loadteds", "-i", "5", "-f", tds + ".missing"));
+            Assert.Equal("Error: No TEDS memory could be read from this input.\n", _devices.Run("dumpteds", "-i", "2", "-f", tds));
         }
 
         [Fact]
         public void SysCheckCommandsRefuseAnotherMakersMicrophoneAndBadFrequencies()
         {
             Assert.StartsWith("Error: ", _devices.Run("RL", "-i", "5"));
+            Assert.NotEqual(0, _devices.ExitCode);
             Assert.StartsWith("Error: ", _devices.Run("initsys", "-i", "5"));
             Assert.Equal("Error: Please provide a frequency argument of 0, 250, 500, or 1000.\n", _devices.Run("sinegen", "-i", "1", "-f", "300"));
         }

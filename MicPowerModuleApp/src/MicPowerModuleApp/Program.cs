@@ -56,7 +56,7 @@ namespace MicPowerModuleApp
                 return -1;
             }
 
-            return 0;
+            return Environment.ExitCode;
         }
 
         static void Run(object obj)
@@ -208,6 +208,10 @@ namespace MicPowerModuleApp
                             }
                         }
                     }
+                    else
+                    {
+                        throw new Exception(Resources.TedsFileNotFound);
+                    }
                 }
 
                 else if (obj is DumpTeds dumpTeds)
@@ -229,6 +233,10 @@ namespace MicPowerModuleApp
                                 }
                             }
                         }
+                    }
+                    else
+                    {
+                        throw new Exception(Resources.TedsMemoryNotRead);
                     }
                 }
 
@@ -352,6 +360,7 @@ namespace MicPowerModuleApp
             catch (Exception ex)
             {
                 Console.WriteLine(Resources.Error, ex.Message);
+                Environment.ExitCode = -1;
             }
         }
 

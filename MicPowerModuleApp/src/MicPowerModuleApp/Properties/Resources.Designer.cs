@@ -129,5 +129,23 @@ namespace MicPowerModuleApp.Properties {
                 return ResourceManager.GetString("SysCheckInitError", resourceCulture);
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Please provide the full path to an existing .TDS file..
+        /// </summary>
+        internal static string TedsFileNotFound {
+            get {
+                return ResourceManager.GetString("TedsFileNotFound", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to No TEDS memory could be read from this input..
+        /// </summary>
+        internal static string TedsMemoryNotRead {
+            get {
+                return ResourceManager.GetString("TedsMemoryNotRead", resourceCulture);
+            }
+        }
     }
 }
